@@ -1,0 +1,8 @@
+namespace WaveformLab
+{
+    public class ModuleAttribute
+    {
+        public int ModuleId { get; set; }
+        public string ModuleName { get; set; }
+    }
+}
