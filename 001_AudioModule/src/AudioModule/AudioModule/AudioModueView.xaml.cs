@@ -189,7 +189,7 @@ namespace AudioModule
                     labelBitsPerSample.Content = waveIn.WaveFormat.BitsPerSample.ToString();
 
                     this.waveIn.DataAvailable += waveIn_DataAvailable;
-                    this.waveIn.RecordingStopped += new EventHandler(waveIn_RecordingStopped);
+                    this.waveIn.RecordingStopped += waveIn_RecordingStopped;
                     this.waveIn.StartRecording();
                     this.buttonStart.IsEnabled = false;
                 }
@@ -627,7 +627,7 @@ namespace AudioModule
             NAudio.Dsp.BiQuadFilter vBQF;
             vBQF = NAudio.Dsp.BiQuadFilter.LowPassFilter((float)_samplerate, freq, 0.5f);
             float[] buf = new float[src.Length];
-            vBQF.Transform(src, ref buf);
+            for (int j = 0; j < len; j++) buf[j] = vBQF.Transform(src[j]);
 
             return buf;
         }

@@ -108,7 +108,7 @@ namespace FFTModule
             for (int i = 0; i < n; i++)
                 cmplx[i] = new Complex((double)(real[i]), 0);
             /* Fourier変換 */
-            Transform.FourierForward(cmplx, FourierOptions.Matlab);
+            Fourier.Forward(cmplx, FourierOptions.Matlab);
 
             /* 複素数→周波数 */
             n = cmplx.Length / 2;
