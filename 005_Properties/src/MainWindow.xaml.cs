@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Diagnostics;
 using System.Windows.Media;
 using System.IO;
+using System.Reflection;
 using Microsoft.Win32;
 using AudioModule;
 using MemoryModule;
@@ -191,9 +192,11 @@ namespace WaveformLab
                     break;
                     
                 case "FFT":
+                	SelectApplicationModule("FFTModule");
                 	break;
                 
                 case "F2F":
+                	SelectApplicationModule("F2fModule");
                 	break;
                 
                 case "Exit":
@@ -203,10 +206,25 @@ namespace WaveformLab
                 case "Help":
                 	System.Diagnostics.Process.Start("http://www.maker.example/");
                     break;
+
+                case "Version":
+                    AssemblyName program = Assembly.GetExecutingAssembly().GetName();
+                    MessageBox.Show(program.Name + " " + program.Version.ToString(), "Version");
+                    break;
                 
                 default:
                     break;
             }
+        }
+
+        // <summary>
+        // 信号処理モジュールを選択
+        // </summary>
+        private void SelectApplicationModule(string name)
+        {
+            WaveWindowViewModel viewmodel = (WaveWindowViewModel)this.DataContext;
+            ModuleAttribute module = viewmodel.ApplicationModules.Find(m => m.ModuleName == name);
+            viewmodel.ModuleApplicationSelectCommand.Execute(module.ModuleId);
         }
 
         private void Window_Closed(object sender, EventArgs e)
