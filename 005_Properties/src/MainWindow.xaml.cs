@@ -93,7 +93,7 @@ namespace WaveformLab
                 }
                 catch
                 {
-                    return;
+                    if (Dev.EnableLeft) return;
                 }
                 
                 try
@@ -103,7 +103,7 @@ namespace WaveformLab
                 }
                 catch
                 {
-                    return;
+                    if (Dev.EnableRight) return;
                 }
 
                 switch (appmodulename)

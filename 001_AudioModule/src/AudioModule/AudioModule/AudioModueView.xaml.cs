@@ -9,6 +9,7 @@ using System.IO;
 using System.Threading;
 using NAudio.CoreAudioApi;
 using PluginModule.Core;
+using MemoryModule;
 using System.ComponentModel.Composition;
 
 namespace AudioModule
@@ -31,6 +32,7 @@ namespace AudioModule
         private int _samplenumber = 0;
 
         private string outputFilename = @".\test.wav";
+        private util dir = new util();
         private bool wasapi = false;
 
         private bool trigger_left = false;
@@ -114,11 +116,11 @@ namespace AudioModule
         }
         public string NameX
         {
-            get { return string.Empty; }
+            get { return _name_x; }
         }
         public string NameY
         {
-            get { return string.Empty; }
+            get { return _name_y; }
         }
         public double SampleRate
         {
@@ -446,18 +448,18 @@ namespace AudioModule
             StreamWriter sw;
             try
             {
-                sw = new StreamWriter(@".\sampling" + _buffer_no.ToString() + ".csv");
+                sw = new StreamWriter(dir.BaseDir + "sampling" + _buffer_no.ToString() + ".csv");
                 if (_enable_left && _enable_right)
                 {
                     sw.WriteLine("Waveform,CH1,Ch2");
                     for (int j = 0; j < master; j++)
                     {
                         if (start_l <= j && start_r <= j)
-                            sw.WriteLine((j * axis_y_mux).ToString() + "," + (mem_l[j] * axis_x_mux).ToString() + "," + (mem_r[j] * axis_x_mux).ToString());
+                            sw.WriteLine((j * axis_y_mux).ToString() + "," + (mem_l[j - start_l] * axis_x_mux).ToString() + "," + (mem_r[j - start_r] * axis_x_mux).ToString());
                         else if (start_r <= j)
-                            sw.WriteLine((j * axis_y_mux).ToString() + ",0," + (mem_r[j] * axis_x_mux).ToString());
+                            sw.WriteLine((j * axis_y_mux).ToString() + ",0," + (mem_r[j - start_r] * axis_x_mux).ToString());
                         else if (start_l <= j)
-                            sw.WriteLine((j * axis_y_mux).ToString() + "," + (mem_l[j] * axis_x_mux).ToString() + ",0");
+                            sw.WriteLine((j * axis_y_mux).ToString() + "," + (mem_l[j - start_l] * axis_x_mux).ToString() + ",0");
                         else
                             sw.WriteLine((j * axis_y_mux).ToString() + ",0,0");
                     }
@@ -483,7 +485,7 @@ namespace AudioModule
 
                 if(_enable_left)
                 {
-                    sw = new StreamWriter(@".\sample_l" + _buffer_no.ToString() + ".csv");
+                    sw = new StreamWriter(dir.BaseDir + "sample_l" + _buffer_no.ToString() + ".csv");
                     for (int j = 0; j < cnt_l; j++)
                     {
                         {
@@ -496,7 +498,7 @@ namespace AudioModule
                 }
                 if (_enable_right)
                 {
-                    sw = new StreamWriter(@".\sample_r" + _buffer_no.ToString() + ".csv");
+                    sw = new StreamWriter(dir.BaseDir + "sample_r" + _buffer_no.ToString() + ".csv");
                     for (int j = 0; j < cnt_r; j++)
                     {
                         {
