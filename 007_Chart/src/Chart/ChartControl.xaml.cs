@@ -80,11 +80,11 @@ namespace Chart
         /// </summary>
         public void ShowAxis()
         {
-            axis = true;
-            if (plotWidth > 0)
+            if (plotWidth > 0 && !axis)
             {
                 DrawAxis();
             }
+            axis = true;
         }
 
         /// <summary>
