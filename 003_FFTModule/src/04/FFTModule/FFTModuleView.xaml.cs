@@ -101,7 +101,7 @@ namespace FFTModule
         {
             int n = real.Length;
             if (n == 0)
-                return null;
+                return new double[0];
 
             /* 複素数に変換 */
             Complex[] cmplx = new Complex[n];
@@ -113,7 +113,7 @@ namespace FFTModule
             /* 複素数→周波数 */
             n = cmplx.Length / 2;
             if (n == 0)
-                return null;
+                return new double[0];
             double[] ret = new double[n];
             for (int i = 0; i < n; i++)
             {
