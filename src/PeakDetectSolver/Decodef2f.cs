@@ -29,7 +29,7 @@ namespace PeakDetectSolver
         /// <param name="code">the track's code format</param>
         /// <param name="direction">Forward, or Reverse for a card swiped the other way</param>
         /// <returns>the characters between the sentinels, or a text that begins with "ERROR"</returns>
-        public string Decording(int start, string name, CodeFormat code, ReadingDirection direction)
+        public string Decoding(int start, string name, CodeFormat code, ReadingDirection direction)
         {
             SetFormat(code);
 

@@ -33,7 +33,7 @@ namespace WaveformLab
         };
 
         SignalProcessing Proc;
-        AudioModueView Dev;
+        AudioModuleView Dev;
         FFTModuleView fftobj;
         F2fModuleView f2fobj;
         util dir;
@@ -57,7 +57,7 @@ namespace WaveformLab
         void CompositionTarget_Rendering(object sender, EventArgs e)
         {
             WaveWindowViewModel viewmodel = (WaveWindowViewModel)this.DataContext;
-            Dev = (AudioModueView)viewmodel.ModuleDeviceContainer.Content;
+            Dev = (AudioModuleView)viewmodel.ModuleDeviceContainer.Content;
             
             if (Dev == null)
             {

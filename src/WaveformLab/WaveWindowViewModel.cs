@@ -26,7 +26,7 @@ namespace WaveformLab
         #endregion
 
         // Resolve Plugins and Populate the Plugin List
-        private CompositionContainer _ModuleComposionContainer;
+        private CompositionContainer _ModuleCompositionContainer;
 
         // Create collection of plugin types bound to our interface
         // This sample uses this collection to build our tab items
@@ -105,7 +105,7 @@ namespace WaveformLab
             _DeviceModules.Add(new ModuleAttribute { ModuleId = 1, ModuleName = "AudioModule"});
         }
 
-        private CompositionContainer GetModuleAttribute()
+        private CompositionContainer GetModuleContainer()
         {
             // Setup Aggregate Catalog
             var aggregateCatalog = new AggregateCatalog();
@@ -124,11 +124,11 @@ namespace WaveformLab
         
         public bool CheckModule()
         {
-            _ModuleComposionContainer = GetModuleAttribute();
+            _ModuleCompositionContainer = GetModuleContainer();
         
             try
             {
-                _ModuleComposionContainer.ComposeParts(this);
+                _ModuleCompositionContainer.ComposeParts(this);
             }
             catch (Exception)
             {

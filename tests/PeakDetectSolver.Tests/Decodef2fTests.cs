@@ -46,7 +46,7 @@ namespace PeakDetectSolver.Tests
             Assert.Equal("ERROR: parity error at character 3", F2fRecord.Decode(F2fRecord.Samples(flipped), CodeFormat.Form2, ReadingDirection.Forward));
             Assert.Equal("ERROR: wrong LRC", F2fRecord.Decode(wrongLrc, CodeFormat.Form2, ReadingDirection.Forward));
             Assert.Equal("ERROR: no signal", F2fRecord.Decode(new float[1000], CodeFormat.Form2, ReadingDirection.Forward));
-            Assert.StartsWith("ERROR: cannot read", new Decodef2f().Decording(0, "missing.csv", CodeFormat.Form2, ReadingDirection.Forward));
+            Assert.StartsWith("ERROR: cannot read", new Decodef2f().Decoding(0, "missing.csv", CodeFormat.Form2, ReadingDirection.Forward));
         }
     }
 }

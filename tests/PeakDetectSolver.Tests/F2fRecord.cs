@@ -7,7 +7,7 @@ using PeakDetectSolver;
 namespace PeakDetectSolver.Tests
 {
     /// <summary>
-    /// Makes channel records as AudioModueView.DataWrite writes them, of a card swiped through the reader
+    /// Makes channel records as AudioModuleView.DataWrite writes them, of a card swiped through the reader
     /// </summary>
     internal static class F2fRecord
     {
@@ -77,7 +77,7 @@ namespace PeakDetectSolver.Tests
             try
             {
                 File.WriteAllLines(name, samples.Select(s => s.ToString()));
-                return new Decodef2f().Decording(0, name, code, direction);
+                return new Decodef2f().Decoding(0, name, code, direction);
             }
             finally
             {

@@ -17,7 +17,7 @@ namespace AudioModule
     [Export(typeof(IPlugin))]
     [ExportMetadata("ModuleId", 1)]
     [ExportMetadata("ModuleName", "AudioModule")]
-    public partial class AudioModueView : UserControl ,IPlugin
+    public partial class AudioModuleView : UserControl ,IPlugin
     {
         private IWaveIn waveIn;
         private WaveFileWriter writer;
@@ -49,7 +49,7 @@ namespace AudioModule
         private int mem_size = 30000;
 
         private int filter_index = 0;
-        private float noize_reject = 0.1f;
+        private float noise_reject = 0.1f;
         private int BufferCnt = 100;
 
         private bool run = true;
@@ -67,7 +67,7 @@ namespace AudioModule
         private int off_cnt_l = 50;
         private int off_cnt_r = 200;
 
-        public AudioModueView()
+        public AudioModuleView()
         {
             InitializeComponent();
             OperatingSystem os = System.Environment.OSVersion;
@@ -419,10 +419,10 @@ namespace AudioModule
             _buffer_no++;
             if (_buffer_no > BufferCnt) _buffer_no = 1;
 
-            if (noize_reject != 0)
+            if (noise_reject != 0)
             {
-                if (_enable_left) mem_l = filter_noize(mem_l, cnt_l, noize_reject);
-                if (_enable_right) mem_r = filter_noize(mem_r, cnt_r, noize_reject);
+                if (_enable_left) mem_l = filter_noise(mem_l, cnt_l, noise_reject);
+                if (_enable_right) mem_r = filter_noise(mem_r, cnt_r, noise_reject);
             }
 
             switch (filter_index)
@@ -521,7 +521,7 @@ namespace AudioModule
             inhibit_right = false;
             _captured = true;
         }
-        private float[] filter_noize(float[] src, int len, float noize)
+        private float[] filter_noise(float[] src, int len, float noise)
         {
             int q = src.Length;
             float[] dst = new float[q];
@@ -529,7 +529,7 @@ namespace AudioModule
             {
                 float tmp = Math.Abs(src[j]);
                 if(
-                    tmp < noize
+                    tmp < noise
                     )
                 {
                     dst[j] = 0;
@@ -710,9 +710,9 @@ namespace AudioModule
             try
             {
                 if (checkBoxNoiseReduction.IsChecked == true)
-                    noize_reject = float.Parse(textBoxNoiseReduction.Text);
+                    noise_reject = float.Parse(textBoxNoiseReduction.Text);
                 else
-                    noize_reject = 0;
+                    noise_reject = 0;
             }
             catch
             {
@@ -736,7 +736,7 @@ namespace AudioModule
             {
                 try
                 {
-                    noize_reject = float.Parse(textBoxNoiseReduction.Text);
+                    noise_reject = float.Parse(textBoxNoiseReduction.Text);
                 }
                 catch
                 {
@@ -744,7 +744,7 @@ namespace AudioModule
                 }
             }
             else
-                noize_reject = 0;
+                noise_reject = 0;
         }
 
         private void textBoxMemory_TextChanged(object sender, TextChangedEventArgs e)
