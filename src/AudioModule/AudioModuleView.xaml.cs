@@ -70,9 +70,7 @@ namespace AudioModule
         public AudioModuleView()
         {
             InitializeComponent();
-            OperatingSystem os = System.Environment.OSVersion;
-            Version ver;
-            ver = os.Version;
+            Version ver = System.Environment.OSVersion.Version;
             if (ver.Major >= 6)
             {
                 // Windows Vista or later
@@ -241,8 +239,7 @@ namespace AudioModule
 
 
             byte[] r_aryByteData = e.Buffer;
-            int r_readSize = e.BytesRecorded;
-            _samplenumber = r_readSize;
+            _samplenumber = e.BytesRecorded;
 
             for (int readAryCnt = 0; readAryCnt < e.BytesRecorded; readAryCnt += 4)
             {
@@ -252,8 +249,8 @@ namespace AudioModule
                 sample16_left = (short)((r_aryByteData[readAryCnt + 1] << 8) | r_aryByteData[readAryCnt + 0]);
                 sample16_right = (short)((r_aryByteData[readAryCnt + 3] << 8) | r_aryByteData[readAryCnt + 2]);
 
-                sample32_left = (float)(sample16_left / 32768f);
-                sample32_right = (float)(sample16_right / 32768f);
+                sample32_left = sample16_left / 32768f;
+                sample32_right = sample16_right / 32768f;
 
                 if (readAryCnt == 0)
                 {
@@ -488,9 +485,7 @@ namespace AudioModule
                     sw = new StreamWriter(dir.BaseDir + "sample_l" + _buffer_no.ToString() + ".csv");
                     for (int j = 0; j < cnt_l; j++)
                     {
-                        {
-                            sw.WriteLine(mem_l[j].ToString());
-                        }
+                        sw.WriteLine(mem_l[j].ToString());
                     }
 
                     sw.Close();
@@ -501,9 +496,7 @@ namespace AudioModule
                     sw = new StreamWriter(dir.BaseDir + "sample_r" + _buffer_no.ToString() + ".csv");
                     for (int j = 0; j < cnt_r; j++)
                     {
-                        {
-                            sw.WriteLine(mem_r[j].ToString());
-                        }
+                        sw.WriteLine(mem_r[j].ToString());
                     }
 
                     sw.Close();

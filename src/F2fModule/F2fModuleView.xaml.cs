@@ -126,21 +126,18 @@ namespace F2fModule
             if (Dir == ReadingDirection.Auto)
             {
                 //Try forward direction
-                Decodef2f dec1 = new Decodef2f();
-                result = dec1.Decoding(start, name, code, ReadingDirection.Forward);
+                result = new Decodef2f().Decoding(start, name, code, ReadingDirection.Forward);
 
                 //Failed, then try reverse direction
                 if (result.StartsWith("ERROR"))
                 {
-                    Decodef2f dec2 = new Decodef2f();
-                    result = dec2.Decoding(start, name, code, ReadingDirection.Reverse);
+                    result = new Decodef2f().Decoding(start, name, code, ReadingDirection.Reverse);
                 }
             }
             else
             {
                 //Manual direction setting
-                Decodef2f dec = new Decodef2f();
-                result = dec.Decoding(start, name, code, Dir);
+                result = new Decodef2f().Decoding(start, name, code, Dir);
             }
 
             return prefix + result;

@@ -106,7 +106,7 @@ namespace FFTModule
             /* 複素数に変換 */
             Complex[] cmplx = new Complex[n];
             for (int i = 0; i < n; i++)
-                cmplx[i] = new Complex((double)(real[i]), 0);
+                cmplx[i] = new Complex(real[i], 0);
             /* Fourier変換 */
             Fourier.Forward(cmplx, FourierOptions.Matlab);
 
@@ -137,7 +137,7 @@ namespace FFTModule
                         data = float.Parse(line);
                         i++;
                     }
-                    catch (Exception e)
+                    catch
                     {
 
                     }
@@ -152,13 +152,11 @@ namespace FFTModule
                     while (!sr1.EndOfStream && j < result.Length)
                     {
                         var line = sr1.ReadLine();
-                        data = 0f;
                         try
                         {
-                            data = float.Parse(line);
-                            result[j++] = data;
+                            result[j++] = float.Parse(line);
                         }
-                        catch (Exception e)
+                        catch
                         {
 
                         }
@@ -170,17 +168,14 @@ namespace FFTModule
         }
         private string WriteCSV_fft(string name, string ch, double[] fft)
         {
-            string fn; double data;
             int j = 0;
-            fn = name + @"_fft" + ch + @".csv";
-            var filename = fn;
-            using (var sw = new StreamWriter(filename))
+            string fn = name + @"_fft" + ch + @".csv";
+            using (var sw = new StreamWriter(fn))
             {
-                sw.WriteLine(@"FFT," + ch.ToString());
+                sw.WriteLine(@"FFT," + ch);
                 foreach (var s in fft)
                 {
-                    data = (double)s;
-                    sw.WriteLine((j * resolution).ToString() + @"," + data.ToString());
+                    sw.WriteLine((j * resolution).ToString() + @"," + s.ToString());
                     j++;
                 }
                 sw.Close();

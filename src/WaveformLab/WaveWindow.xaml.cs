@@ -150,10 +150,9 @@ namespace WaveformLab
             fftobj.NyquistRate = Dev.SampleRate / 2d;
             fftobj.ActualSamplingNumber = Dev.SampleNumber;
             // FFT解析開始
-            string rtn;
-            rtn = fftobj.Processing(l, r, Dev.EnableLeft, Dev.EnableRight);
+            string rtn = fftobj.Processing(l, r, Dev.EnableLeft, Dev.EnableRight);
             // 解析結果をコンソールに出力
-            textBoxConsole.Text = (rtn);
+            textBoxConsole.Text = rtn;
         }
 
         // <summary>
@@ -162,10 +161,9 @@ namespace WaveformLab
         private void F2FProc(int sl, int sr, string l, string r)
         {
             // F2F処理を開始
-            string rtn;
-            rtn = f2fobj.Processing(sl, sr, l, r, Dev.EnableLeft, Dev.EnableRight); 
+            string rtn = f2fobj.Processing(sl, sr, l, r, Dev.EnableLeft, Dev.EnableRight); 
             // 解析結果をコンソールに出力
-            textBoxConsole.Text = (rtn);
+            textBoxConsole.Text = rtn;
         }
         
 
